@@ -31,15 +31,15 @@ namespace Lorvator.WPF
 
                 mp = new System.Windows.Media.MediaPlayer();
                 mp.MediaOpened += new EventHandler(mp_MediaOpened);
+                mp.MediaFailed += new EventHandler<System.Windows.Media.ExceptionEventArgs>(mp_MediaFailed);
                 // Scrubbing lets a paused player show the frame at Position, which is what
                 // DrawVideo captures.
                 mp.ScrubbingEnabled = true;
                 mp.Open(new Uri(url));
                 mp.Position = new TimeSpan(0);
 
-                // Blocks until mp_MediaOpened sets finished; DoEvents pumps messages so
-                // MediaOpened can be raised on this thread. If the media never opens, this loop
-                // never ends.
+                // Blocks until mp_MediaOpened or mp_MediaFailed sets finished; DoEvents pumps
+                // messages so those events can be raised on this thread.
                 while (!finished)
                 {
                     System.Threading.Thread.Sleep(100);
@@ -60,9 +60,6 @@ namespace Lorvator.WPF
             try
             {
                 System.Windows.Media.MediaPlayer mp = sender as System.Windows.Media.MediaPlayer;
-                // Subscribed only after opening succeeds, so a failure before MediaOpened shows no
-                // message.
-                mp.MediaFailed += new EventHandler<System.Windows.Media.ExceptionEventArgs>(mp_MediaFailed);
 
                 System.Windows.Media.Imaging.RenderTargetBitmap bmp = new System.Windows.Media.Imaging.RenderTargetBitmap(mp.NaturalVideoWidth, mp.NaturalVideoHeight, 0d, 0d, System.Windows.Media.PixelFormats.Pbgra32);
 
@@ -109,7 +106,8 @@ namespace Lorvator.WPF
 
         private void mp_MediaFailed(object sender, System.Windows.Media.ExceptionEventArgs e)
         {
-            System.Windows.Forms.MessageBox.Show(e.ToString(), "Get Medida Poster failed");
+            System.Windows.Forms.MessageBox.Show(e.ErrorException.ToString(), "Get Medida Poster failed");
+            finished = true;
         }
 
     }
