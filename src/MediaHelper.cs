@@ -85,18 +85,23 @@ namespace Lorvator.WPF
                         IntPtr ptr = new IntPtr(pBits);
                         // Format32bppPArgb matches the premultiplied Pbgra32 layout of the
                         // rendered frame, so no conversion is needed.
-                        retBitmap = new Bitmap(width, height, stride, System.Drawing.Imaging.PixelFormat.Format32bppPArgb, ptr);
+                        Bitmap pinned = new Bitmap(width, height, stride, System.Drawing.Imaging.PixelFormat.Format32bppPArgb, ptr);
                         // The first Bitmap only wraps the pinned array and is invalid once the
                         // fixed block ends, so it is copied into a Bitmap that owns its own
                         // pixels.
-                        retBitmap = new Bitmap(retBitmap);
+                        retBitmap = new Bitmap(pinned);
+                        pinned.Dispose();
                     }
                 }
-                mp.Close();
             }
             catch (Exception exc)
             {
                 Trace.WriteLine(exc.ToString());
+            }
+            finally
+            {
+                // Closed even when rendering threw, so the file and its decoder are released.
+                mp.Close();
             }
             // Set even when rendering threw, so GetPoster returns (with null) instead of waiting
             // forever.
