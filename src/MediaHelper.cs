@@ -36,7 +36,7 @@ namespace Lorvator.WPF
                 // DrawVideo captures.
                 mp.ScrubbingEnabled = true;
                 mp.Open(new Uri(url));
-                mp.Position = new TimeSpan(0);
+                mp.Position = TimeSpan.Zero;
 
                 // Blocks until mp_MediaOpened or mp_MediaFailed sets finished; DoEvents pumps
                 // messages so those events can be raised on this thread.
